@@ -167,7 +167,7 @@ Brand.Theme(p);grid.EnableHeadersVisualStyles=false;grid.ColumnHeadersDefaultCel
  /// </summary>
  async Task ExitApp(){
   if(exiting)return;exiting=true;timer.Stop();Enabled=false;
-  try{await engine.Stop();tray.Visible=false;tray.Dispose();Close();}
+  try{await engine.Stop();tray.Visible=false;tray.Dispose();Enabled=true;Close();}
   catch(Exception ex){exiting=false;Enabled=true;MessageBox.Show(ex.Message,"Nu s-a putut salva coada");}
  }
  protected override void Dispose(bool disposing){if(disposing){timer.Dispose();tray.Dispose();}base.Dispose(disposing);}
