@@ -47,6 +47,7 @@ namespace ReelTray { public static class Tests {
   var broken=Path.Combine(root,"broken"); var bs=new Store(broken); var state=new State(); state.Maximum=false; bs.Save(state); state.Maximum=true; bs.Save(state); File.WriteAllText(bs.PathName,"not json"); var recovered=bs.Read(); Check(!recovered.Maximum && bs.Warning.Length>0 && Directory.GetFiles(broken,"*.damaged-*").Length==1,"backup recovery preserves damaged state"); var damaged=Path.Combine(root,"no-backup"); var damagedStore=new Store(damaged); File.WriteAllText(damagedStore.PathName,"bad"); var protectedFromOverwrite=false; try{damagedStore.Read();}catch{protectedFromOverwrite=true;} Check(protectedFromOverwrite,"corrupt state never silently discarded");
   MultiPlatformTests(root);
   ExtraTests(root,report);
+  ToolTests(root);
  } File.WriteAllText(report,"PASS: "+assertions+" assertions\r\nTest data: "+root+"\r\nURL validation; dedup; FIFO start; parallel 1/2/3; pause; retry; cancellation; per-link quality/folder; persisted history/errors; restart; atomic backup recovery; safe arguments; tray close/reopen; UI retry; rate-limit pause.\r\n"); return 0 ; } catch(Exception ex){ File.WriteAllText(report,ex.ToString()); return 1; } }
  /// <summary>
  /// Recursive walk, so controls nested in panels are found too.
@@ -86,6 +87,17 @@ namespace ReelTray { public static class Tests {
   // fail, either as an unsuccessful result or as an IOException because the downloader tool is not
   // there. Either outcome shows the archive did not skip the job.
   var tikJob=new Job{Url="https://tiktok.com/@user/video/900/",Folder=old.Folder,Maximum=true}; var tik=sameData.Run(tikJob,_=>{},CancellationToken.None); bool blocked=false; try{Wait(tik);blocked=!tik.Result.Success;}catch(IOException){blocked=true;} Check(blocked,"old Facebook archive does not skip TikTok ID");
+ }
+ /// <summary>
+ /// The download job as Program joins it, through the tools folder beside the exe (the stand-ins of
+ /// stubs/ here), then "Pornire cu Windows", whose earlier Run value is put back.
+ /// </summary>
+ static void ToolTests(string root){
+  var data=Path.Combine(root,"download"); var tools=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"tools"); var archive=Path.Combine(data,"archive.txt"); var e=new QueueEngine(new Store(data),new YtDownloader(tools,data)); e.State.Folder=Path.Combine(root,"videos"); e.State.Maximum=false; e.Add("https://www.facebook.com/reel/1357/"); e.State.Maximum=true; e.Add("https://vm.tiktok.com/ZS9876/"); e.Tick(); Wait(e.ActiveTask);
+  Check(e.State.Jobs.All(j=>j.Status=="Done" && j.FilePath.StartsWith(j.Folder) && File.Exists(j.FilePath)) && File.ReadAllLines(archive).OrderBy(x=>x).SequenceEqual(new[]{"facebook:1357","tiktok:ZS9876"}),"reel and short link downloaded and archived");
+  var again=new YtDownloader(tools,data).Run(e.State.Jobs[0],_=>{},CancellationToken.None); Wait(again); Check(again.Result.Detail.Contains("Deja descărcat"),"archived video not downloaded again");
+  Environment.SetEnvironmentVariable("STUB_SIZES","1080x1920"); try{ e.Add("https://www.facebook.com/reel/2468/"); e.State.Jobs[2].Maximum=false; e.Tick(); Wait(e.ActiveTask); } finally { Environment.SetEnvironmentVariable("STUB_SIZES",null); } Check(e.State.Jobs[2].Status=="Error" && e.State.Jobs[2].Detail.Contains("depășește 720p") && File.ReadAllLines(archive).Length==2,"720p cap refuses a larger original");
+  var key=@"Software\Microsoft\Windows\CurrentVersion\Run"; object was; using(var run=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key)) was=run.GetValue("JalsaNia Video Downloader"); try{ Startup.Set(true); Check(Startup.Enabled,"start with Windows on"); Startup.Set(false); Check(!Startup.Enabled,"start with Windows off"); } finally { if(was!=null) using(var run=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key)) run.SetValue("JalsaNia Video Downloader",was); }
  }
  /// <summary>
  /// The clipboard is simulated by two closures over seq and copied, so tests can change them
