@@ -166,9 +166,9 @@ Brand.Theme(p);grid.EnableHeadersVisualStyles=false;grid.ColumnHeadersDefaultCel
  /// awaited; the form is disabled meanwhile.
  /// </summary>
  async Task ExitApp(){
-  if(exiting)return;exiting=true;timer.Stop();Enabled=false;
+  if(exiting)return;exiting=true;bool ticking=timer.Enabled;timer.Stop();Enabled=false;
   try{await engine.Stop();tray.Visible=false;tray.Dispose();Enabled=true;Close();}
-  catch(Exception ex){exiting=false;Enabled=true;MessageBox.Show(ex.Message,"Nu s-a putut salva coada");}
+  catch(Exception ex){exiting=false;Enabled=true;MessageBox.Show(ex.Message,"Nu s-a putut salva coada");if(ticking)timer.Start();}
  }
  protected override void Dispose(bool disposing){if(disposing){timer.Dispose();tray.Dispose();}base.Dispose(disposing);}
 }

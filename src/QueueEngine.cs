@@ -118,7 +118,9 @@ namespace ReelTray
             Worker[] active = workers.ToArray();
             foreach (Worker w in active) w.Cts.Cancel();
             await Task.WhenAll(active.Select(w => w.Task).ToArray());
-            Save();
+            // A failed save means the program keeps running, so Tick may start jobs again.
+            try { Save(); }
+            catch { stopping = false; throw; }
         }
         private class Worker
         {
