@@ -50,7 +50,7 @@ namespace ReelTray
         /// </summary>
         public static void OpenWebsite(IWin32Window owner)
         {
-            try { Process.Start("explorer.exe", BaseDownloader.Quote(Website)); }
+            try { Process.Start("explorer.exe", BaseDownloader.Quote(Website))?.Dispose(); }
             catch (Exception ex) { MessageBox.Show(owner, "Pagina nu a putut fi deschisă: " + ex.Message + "\n" + Website, "JalsaNia Video Downloader", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
     }

@@ -70,7 +70,7 @@ foreach(DataGridViewColumn c in grid.Columns)c.SortMode=DataGridViewColumnSortMo
   commands.Controls.Add(Btn("Anulează",(s,e)=>Guard(()=>{var j=Selected();if(j!=null)engine.Cancel(j);RefreshGrid();})));
   // With no row selected the default folder is opened; the folder is created first so Explorer
   // does not fail on a missing path.
-  commands.Controls.Add(Btn("Deschide folder",(s,e)=>Guard(()=>{var j=Selected();var dir=j!=null?j.Folder:engine.State.Folder;Directory.CreateDirectory(dir);Process.Start("explorer.exe",BaseDownloader.Quote(dir));})));
+  commands.Controls.Add(Btn("Deschide folder",(s,e)=>Guard(()=>{var j=Selected();var dir=j!=null?j.Folder:engine.State.Folder;Directory.CreateDirectory(dir);Process.Start("explorer.exe",BaseDownloader.Quote(dir))?.Dispose();})));
   commands.Controls.Add(Btn("Ieșire",async(s,e)=>await ExitApp()));p.Controls.Add(commands,0,5);
 
   // Quality can only be toggled for jobs not running or finished; for others it takes effect on
