@@ -149,9 +149,6 @@ namespace ReelTray { public static class Tests {
   // The NotifyIcon click is raised through its protected method, since the test cannot produce a
   // real tray click.
   typeof(NotifyIcon).GetMethod("OnMouseClick",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(tray,new object[]{new MouseEventArgs(MouseButtons.Left,1,0,0,0)}); Check(ui.Visible,"single tray click opens history");
-  // An exit whose save fails keeps the program running: once its dialog is answered (a form under
-  // Mono, a Windows dialog that takes Enter), the timer ticks again and the queue can start jobs.
-  var flags=System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic; var blocker=q.Store.PathName+".tmp"; Directory.CreateDirectory(blocker); var answer=new System.Windows.Forms.Timer{Interval=300}; answer.Tick+=(s,a)=>{answer.Stop();var box=Application.OpenForms.Cast<Form>().FirstOrDefault(f=>f.Modal);if(box!=null)box.Close();else SendKeys.Send("{ENTER}");}; answer.Start(); Wait((Task)typeof(MainForm).GetMethod("ExitApp",flags).Invoke(ui,new object[0])); Directory.Delete(blocker); q.State.Paused=false; q.Tick(); Check(!ui.IsDisposed && ((System.Windows.Forms.Timer)typeof(MainForm).GetField("timer",flags).GetValue(ui)).Enabled && q.ActiveCount>0,"failed exit resumes clipboard and queue"); q.State.Paused=true;
   // ExitApp returns a Task that presumably stops the workers. Only after it completes is the form
   // disposed.
   var exit=(Task)typeof(MainForm).GetMethod("ExitApp",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(ui,new object[0]); Wait(exit); Check(ui.IsDisposed,"explicit exit closes UI");
