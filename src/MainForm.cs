@@ -121,7 +121,7 @@ Brand.Theme(p);grid.EnableHeadersVisualStyles=false;grid.ColumnHeadersDefaultCel
  /// <summary>
  /// The folder applies only to links added afterwards; existing jobs keep their own Folder.
  /// </summary>
- void PickFolder(object sender,EventArgs args){Action save=null;using(var dialog=new FolderBrowserDialog{Description="Folder pentru linkurile adăugate de acum înainte",SelectedPath=engine.State.Folder})if(dialog.ShowDialog(this)==DialogResult.OK){save=()=>{Directory.CreateDirectory(dialog.SelectedPath);engine.State.Folder=dialog.SelectedPath;engine.Save();folder.Text=dialog.SelectedPath;};Guard(save);}}
+ void PickFolder(object sender,EventArgs args){using(var dialog=new FolderBrowserDialog{Description="Folder pentru linkurile adăugate de acum înainte",SelectedPath=engine.State.Folder})if(dialog.ShowDialog(this)==DialogResult.OK)Guard(()=>{Directory.CreateDirectory(dialog.SelectedPath);engine.State.Folder=dialog.SelectedPath;engine.Save();folder.Text=dialog.SelectedPath;});}
  void OnTick(){
   // The busy flag stops a tick from re-entering while a modal MessageBox from Guard pumps messages
   // and the timer keeps firing; exiting stops ticks once shutdown has begun.
@@ -132,7 +132,7 @@ Brand.Theme(p);grid.EnableHeadersVisualStyles=false;grid.ColumnHeadersDefaultCel
    // Text that does not normalize to a link still advances the sequence, so it is not re-read
    // every 700 ms.
    if(engine.State.Monitor){var seq=readSequence();if(seq!=clipboardSeq){try{var text=readClipboard();if(Links.Normalize(text)!=null)Add(text,false);clipboardSeq=seq;}catch(System.Runtime.InteropServices.ExternalException){}}}
-   Action tick=()=>engine.Tick();Guard(tick);RefreshGrid();pause.Text=engine.State.Paused?"Reia coada":"Pauză coadă";
+   Guard(engine.Tick);RefreshGrid();pause.Text=engine.State.Paused?"Reia coada":"Pauză coadă";
    // While a job is active the line shows the active count and live text; otherwise it shows pause
    // state, queued count and whether the clipboard is watched.
    int waiting=engine.State.Jobs.Count(j=>j.Status=="Queued");status.Text=engine.Active!=null?engine.ActiveCount+" active • "+engine.Live:(engine.State.Paused?"Coada este în pauză. ":"Pregătit. ")+waiting+" în așteptare • "+(engine.State.Monitor?"Clipboard activ":"Clipboard oprit");

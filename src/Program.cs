@@ -24,15 +24,14 @@ namespace ReelTray {
   public async System.Threading.Tasks.Task<DownloadResult> Run(Job j,Action<string> progress,CancellationToken token){
    string platform=Links.Platform(j.Url),id=Links.KnownId(j.Url);
    if(id==null){
-    var rv=await ProcessRun(Path.Combine(tools,"yt-dlp.exe"),new[]{"--ignore-config","--no-plugin-dirs","--no-playlist","--playlist-items","1","--socket-timeout","20","--retries","2","--skip-download","--print","REELID:%(id)s","--",j.Url},progress,token);
-    var resolved=rv;
+    var resolved=await ProcessRun(Path.Combine(tools,"yt-dlp.exe"),new[]{"--ignore-config","--no-plugin-dirs","--no-playlist","--playlist-items","1","--socket-timeout","20","--retries","2","--skip-download","--print","REELID:%(id)s","--",j.Url},progress,token);
     // Distinct lines must give exactly one ID; zero or several (for example a playlist) fail the
     // job rather than pick one.
     var matches=System.Text.RegularExpressions.Regex.Matches(resolved.Detail,@"(?m)^REELID:([A-Za-z0-9_-]{1,160})\r?$").Cast<System.Text.RegularExpressions.Match>().Select(m=>m.Groups[1].Value).Distinct().ToArray();
     if(!resolved.Success||matches.Length!=1){return new DownloadResult{Detail=resolved.Detail.Length>0?resolved.Detail:"Linkul scurt nu a putut fi rezolvat la un singur video."};}
     id=matches[0];
    }
-   string key=Links.ArchiveKey(platform,id),tmp=null,meta=null,final=null;var gate=default(SemaphoreSlim);
+   string key=Links.ArchiveKey(platform,id);SemaphoreSlim gate;
    // One semaphore per archive key serialises jobs for the same video while different videos run
    // in parallel; entries are never removed.
    lock(gates){if(!gates.TryGetValue(key,out gate)){gate=new SemaphoreSlim(1);gates.Add(key,gate);}}
@@ -44,8 +43,7 @@ namespace ReelTray {
     lock(archiveLock){if(File.Exists(archive)){string[] lines=File.ReadAllLines(archive);if(lines.Contains(key)||(platform=="Facebook"&&lines.Contains(id))){return new DownloadResult{Success=true,Detail="Deja descărcat (același ID video)"};}}}
     var r=await base.Run(j,progress,token);if(!r.Success)return r;
     if(!j.Maximum){
-     var probeR=await ProcessRun(Path.Combine(tools,"ffprobe.exe"),new[]{"-v","error","-select_streams","v:0","-show_entries","stream=width,height","-of","csv=p=0",r.FilePath},x=>{},token);
-     var probe=probeR;
+     var probe=await ProcessRun(Path.Combine(tools,"ffprobe.exe"),new[]{"-v","error","-select_streams","v:0","-show_entries","stream=width,height","-of","csv=p=0",r.FilePath},x=>{},token);
      var dim=System.Text.RegularExpressions.Regex.Match(probe.Detail,@"(\d+),(\d+)");if(!probe.Success||!dim.Success){r.Success=false;r.Detail="Nu s-a putut verifica rezoluția originală: "+probe.Detail;return r;}
      // The smaller side is compared, so a portrait 1080x1920 file counts as 1080p and is rejected,
      // while 1280x720 passes.

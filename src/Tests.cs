@@ -31,7 +31,7 @@ namespace ReelTray { public static class Tests {
   var re=new QueueEngine(new Store(root),dl); Check(re.State.Jobs.Count==3 && !re.State.Jobs[0].Maximum && re.State.Jobs[1].Maximum,"persistent queue quality and history");
   // Stop must cancel the running worker and put the job back to Queued instead of Error, so it
   // resumes on the next start.
-  e.Add("https://facebook.com/reel/444"); e.Tick(); var stopping=e.Stop(); Wait(stopping); Check(e.State.Jobs.Last().Status=="Queued" && dl.Current==0,"explicit stop restores pending and cancels worker");
+  e.Add("https://facebook.com/reel/444"); e.Tick(); Wait(e.Stop()); Check(e.State.Jobs.Last().Status=="Queued" && dl.Current==0,"explicit stop restores pending and cancels worker");
   // A job left as Running in the saved file means the process died mid-download. A new engine must
   // treat it as Queued. Retry re-adds the job at the end of the queue with the quality it was
   // saved with, not the current default.
