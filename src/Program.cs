@@ -55,8 +55,8 @@ namespace ReelTray {
     return r;
    }finally{gate.Release();}
   }
-  sealed class P{public string output="";public readonly object sync=new object();public Action<string> progress;}
-  sealed class Pr{public System.Diagnostics.Process p;public void Kill(){try{if(!p.HasExited){using(System.Diagnostics.Process k=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("taskkill.exe","/PID "+p.Id+" /T /F"){UseShellExecute=false,CreateNoWindow=true}))k.WaitForExit(5000);}}catch{try{p.Kill();}catch{}}}}
+  sealed class Capture{public string output="";public readonly object sync=new object();public Action<string> progress;}
+  sealed class ToolProcess{public System.Diagnostics.Process p;public void Kill(){try{if(!p.HasExited){using(System.Diagnostics.Process k=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("taskkill.exe","/PID "+p.Id+" /T /F"){UseShellExecute=false,CreateNoWindow=true}))k.WaitForExit(5000);}}catch{try{p.Kill();}catch{}}}}
  public static async System.Threading.Tasks.Task<DownloadResult> ProcessRun(string exe,string[] args,Action<string> progress,CancellationToken token){
    // Only yt-dlp gets --encoding utf-8, matching the UTF-8 stream readers and Python environment
    // variables below.
@@ -66,8 +66,8 @@ namespace ReelTray {
    si.EnvironmentVariables["PYTHONIOENCODING"]="utf-8";si.EnvironmentVariables["PYTHONUTF8"]="1";
    // Output keeps only the last 15000 characters, so long runs keep their final error lines in
    // Detail.
-   var s=new P{progress=progress};Action<string> line=x=>{lock(s.sync){s.output=s.output+x+"\n";if(s.output.Length>15000)s.output=s.output.Substring(s.output.Length-15000);}s.progress(x);};
-   var pr=new Pr();pr.p=new System.Diagnostics.Process{StartInfo=si};
+   var capture=new Capture{progress=progress};Action<string> line=x=>{lock(capture.sync){capture.output=capture.output+x+"\n";if(capture.output.Length>15000)capture.output=capture.output.Substring(capture.output.Length-15000);}capture.progress(x);};
+   var pr=new ToolProcess();pr.p=new System.Diagnostics.Process{StartInfo=si};
    using(pr.p){pr.p.Start();
    var readOut=Pump(pr.p.StandardOutput,line);var readErr=Pump(pr.p.StandardError,line);
    // Kill runs taskkill /T so child processes started by the tool end with it; both output pumps
@@ -75,7 +75,7 @@ namespace ReelTray {
    using(token.Register(pr.Kill)){await Task.Run(()=>pr.p.WaitForExit());await Task.WhenAll(readOut,readErr);}
    // Cancellation throws rather than returning a failed result, even if the process already
    // exited.
-   token.ThrowIfCancellationRequested();return new DownloadResult{Success=pr.p.ExitCode==0,Detail=s.output};}
+   token.ThrowIfCancellationRequested();return new DownloadResult{Success=pr.p.ExitCode==0,Detail=capture.output};}
   }
   static async System.Threading.Tasks.Task Pump(System.IO.StreamReader r,Action<string> line){string x;while((x=await r.ReadLineAsync())!=null)line(x);}
  }
