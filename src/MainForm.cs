@@ -131,7 +131,7 @@ Brand.Theme(p);grid.EnableHeadersVisualStyles=false;grid.ColumnHeadersDefaultCel
    // another process (ExternalException) is tried again on the next tick instead of being skipped.
    // Text that does not normalize to a link still advances the sequence, so it is not re-read
    // every 700 ms.
-   if(engine.State.Monitor){var seq=readSequence();if(seq!=clipboardSeq){try{var text=readClipboard();if(Links.Normalize(text)!=null)Add(text,false);clipboardSeq=seq;}catch(System.Runtime.InteropServices.ExternalException){}}}
+   if(engine.State.Monitor){var seq=readSequence();if(seq!=clipboardSeq){try{var text=readClipboard();if(Links.Normalize(text)!=null)Add(text,false);clipboardSeq=seq;}catch(ExternalException){}}}
    Guard(engine.Tick);RefreshGrid();pause.Text=engine.State.Paused?"Reia coada":"Pauză coadă";
    // While a job is active the line shows the active count and live text; otherwise it shows pause
    // state, queued count and whether the clipboard is watched.

@@ -21,7 +21,7 @@ namespace ReelTray {
  public class YtDownloader:BaseDownloader,IDownloader {
   readonly string tools,archive;readonly System.Collections.Generic.Dictionary<string,SemaphoreSlim> gates=new System.Collections.Generic.Dictionary<string,SemaphoreSlim>();readonly object archiveLock=new object();
   public YtDownloader(string toolsDir,string stateRoot):base(toolsDir,stateRoot){tools=toolsDir;archive=Path.Combine(stateRoot,"archive.txt");}
-  public async System.Threading.Tasks.Task<DownloadResult> Run(Job j,Action<string> progress,CancellationToken token){
+  public new async Task<DownloadResult> Run(Job j,Action<string> progress,CancellationToken token){
    string platform=Links.Platform(j.Url),id=Links.KnownId(j.Url);
    if(id==null){
     var resolved=await ProcessRun(Path.Combine(tools,"yt-dlp.exe"),new[]{"--ignore-config","--no-plugin-dirs","--no-playlist","--playlist-items","1","--socket-timeout","20","--retries","2","--skip-download","--print","REELID:%(id)s","--",j.Url},progress,token);
@@ -57,10 +57,10 @@ namespace ReelTray {
   }
   sealed class Capture{public string output="";public readonly object sync=new object();public Action<string> progress;}
   sealed class ToolProcess{public System.Diagnostics.Process p;public void Kill(){try{if(!p.HasExited){using(System.Diagnostics.Process k=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("taskkill.exe","/PID "+p.Id+" /T /F"){UseShellExecute=false,CreateNoWindow=true}))k.WaitForExit(5000);}}catch{try{p.Kill();}catch{}}}}
- public static async System.Threading.Tasks.Task<DownloadResult> ProcessRun(string exe,string[] args,Action<string> progress,CancellationToken token){
+ public static async Task<DownloadResult> ProcessRun(string exe,string[] args,Action<string> progress,CancellationToken token){
    // Only yt-dlp gets --encoding utf-8, matching the UTF-8 stream readers and Python environment
    // variables below.
-   string prefix=System.IO.Path.GetFileName(exe).Equals("yt-dlp.exe",StringComparison.OrdinalIgnoreCase)?"--encoding utf-8 ":"";
+   string prefix=Path.GetFileName(exe).Equals("yt-dlp.exe",StringComparison.OrdinalIgnoreCase)?"--encoding utf-8 ":"";
    var si=new System.Diagnostics.ProcessStartInfo(exe,prefix+string.Join(" ",args.Select(BaseDownloader.Quote)))
    {UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=System.Text.Encoding.UTF8,StandardErrorEncoding=System.Text.Encoding.UTF8};
    si.EnvironmentVariables["PYTHONIOENCODING"]="utf-8";si.EnvironmentVariables["PYTHONUTF8"]="1";
@@ -77,6 +77,6 @@ namespace ReelTray {
    // exited.
    token.ThrowIfCancellationRequested();return new DownloadResult{Success=pr.p.ExitCode==0,Detail=capture.output};}
   }
-  static async System.Threading.Tasks.Task Pump(System.IO.StreamReader r,Action<string> line){string x;while((x=await r.ReadLineAsync())!=null)line(x);}
+  static async Task Pump(StreamReader r,Action<string> line){string x;while((x=await r.ReadLineAsync())!=null)line(x);}
  }
 }
