@@ -46,7 +46,7 @@ namespace ReelTray { public static class Tests {
   // throw rather than return an empty state that a later save would write over the history.
   var broken=Path.Combine(root,"broken"); var bs=new Store(broken); var state=new State(); state.Maximum=false; bs.Save(state); state.Maximum=true; bs.Save(state); File.WriteAllText(bs.PathName,"not json"); var recovered=bs.Read(); Check(!recovered.Maximum && bs.Warning.Length>0 && Directory.GetFiles(broken,"*.damaged-*").Length==1,"backup recovery preserves damaged state"); var damaged=Path.Combine(root,"no-backup"); var damagedStore=new Store(damaged); File.WriteAllText(damagedStore.PathName,"bad"); var protectedFromOverwrite=false; try{damagedStore.Read();}catch{protectedFromOverwrite=true;} Check(protectedFromOverwrite,"corrupt state never silently discarded");
   MultiPlatformTests(root);
-  ExtraTests(root,report);
+  ParallelAndWindowTests(root,report);
   ToolTests(root);
  } File.WriteAllText(report,"PASS: "+assertions+" assertions\r\nTest data: "+root+"\r\nURL validation; dedup; FIFO start; parallel 1/2/3; pause; retry; cancellation; per-link quality/folder; persisted history/errors; restart; atomic backup recovery; safe arguments; tray close/reopen; UI retry; rate-limit pause.\r\n"); return 0 ; } catch(Exception ex){ File.WriteAllText(report,ex.ToString()); return 1; } }
  /// <summary>
@@ -103,7 +103,7 @@ namespace ReelTray { public static class Tests {
  /// The clipboard is simulated by two closures over seq and copied, so tests can change them
  /// between ticks.
  /// </summary>
- static void ExtraTests(string root, string report){ SynchronizationContext.SetSynchronizationContext(context); uint seq=1; string copied="https://facebook.com/reel/801/";
+ static void ParallelAndWindowTests(string root, string report){ SynchronizationContext.SetSynchronizationContext(context); uint seq=1; string copied="https://facebook.com/reel/801/";
   // Three-worker execution and settings/queue survive restart.
   var dl=new FakeDownloader(); var e=new QueueEngine(new Store(Path.Combine(root,"parallel")),dl); for(int i=0;i<5;i++) e.Add("https://facebook.com/reel/"+(500+i)); e.Tick(); Check(e.ActiveCount==2,"default parallel starts two"); e.Tick(); Check(dl.Peak==2,"parallel cap respected"); e.State.Parallel=1; e.Tick(); Check(e.ActiveCount==2,"lowering cap preserves active work"); Wait(e.ActiveTask); e.Tick(); Check(e.ActiveCount==1,"lower cap applies to new work"); Wait(e.ActiveTask); e.State.Parallel=3; e.Add("https://facebook.com/reel/600"); e.Tick(); Check(e.ActiveCount==3,"three workers"); Wait(e.ActiveTask); Check(dl.Peak==3,"peak three"); Check(dl.Order.SequenceEqual(e.State.Jobs.Select(j=>j.Url)),"FIFO start with parallel workers");
   e.Add("https://facebook.com/reel/601"); e.Add("https://facebook.com/reel/602"); e.Tick(); Wait(e.Stop()); Check(e.State.Jobs.Count(j=>j.Status=="Queued")==2 && dl.Current==0,"stop all workers safely");
