@@ -149,8 +149,8 @@ namespace ReelTray { public static class Tests {
   // The NotifyIcon click is raised through its protected method, since the test cannot produce a
   // real tray click.
   typeof(NotifyIcon).GetMethod("OnMouseClick",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(tray,new object[]{new MouseEventArgs(MouseButtons.Left,1,0,0,0)}); Check(ui.Visible,"single tray click opens history");
-  // ExitApp returns a Task that presumably stops the workers. Only after it completes is the form
-  // disposed.
+  // ExitApp stops the workers and saves before it closes the form, so the form is disposed only
+  // once its task completes.
   var exit=(Task)typeof(MainForm).GetMethod("ExitApp",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(ui,new object[0]); Wait(exit); Check(ui.IsDisposed,"explicit exit closes UI");
  } finally { ui.Dispose(); }
  } } }
